@@ -9,7 +9,7 @@ using UI.Interfaces;
 using UI.Boarding;
 using UI.Boarding.DeviceSetup;
 using UI.Boarding.DepsInstallation;
-using UI.Controls.AppMenu;
+using static UI.Controls.AppMenu;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -105,6 +105,11 @@ public abstract class StargateApp : System.Windows.Application
 	{
 		Version = GetVersion();
 		InitUI();
+
+		// Ctrl+Shift+D on any of the app's windows reveals the tray's Debug menu.
+		var wantsDebug = new System.Windows.Input.RoutedCommand();
+		System.Windows.Input.CommandManager.RegisterClassCommandBinding(typeof(Window), new System.Windows.Input.CommandBinding(wantsDebug, User_WantsDebug));
+		System.Windows.Input.CommandManager.RegisterClassInputBinding(typeof(Window), new System.Windows.Input.KeyBinding(wantsDebug, System.Windows.Input.Key.D, System.Windows.Input.ModifierKeys.Control | System.Windows.Input.ModifierKeys.Shift));
 	}
 
 	protected override void
@@ -450,7 +455,7 @@ public abstract class StargateApp : System.Windows.Application
 				ShowPrefsWindow();
 				break;
 
-			case DesiredInteraction.Update:
+			case DesiredInteraction.UpdatesCheck:
 				await CheckForUpdates();
 				break;
 
@@ -462,15 +467,15 @@ public abstract class StargateApp : System.Windows.Application
 				ShowVitalsWindow();
 				break;
 
-			case DesiredInteraction.RevealLogFiles:
+			case DesiredInteraction.Logs:
 				RevealLogFiles();
 				break;
 
-			case DesiredInteraction.CheckForMissingDeps:
+			case DesiredInteraction.DepsCheck:
 				CheckForMissingDeps();
 				break;
 			
-			case DesiredInteraction.RetinaPerformance:
+			case DesiredInteraction.RetinaTest:
 				ShowRetinaTestWindow();
 				break;
 
@@ -478,14 +483,14 @@ public abstract class StargateApp : System.Windows.Application
 				ShowDiagnosticReportWindow();
 				break;
 
-			case DesiredInteraction.GiveFeedback:
+			case DesiredInteraction.Feedback:
 				ShowFeedbackWindow();
 				break;
 		}
 	}
 
 	private Window? MissingDepsWindow { get; set; }
-	protected List<Dependency>? MissingDeps { get; private set; }
+	protected List<Dependency>? MissingDeps { get; set; }
 
 	private void
 	CheckForMissingDeps()
@@ -714,6 +719,7 @@ public abstract class StargateApp : System.Windows.Application
 		if (LunaWindow == null) {
 			LunaWindow = new UI.Luna.LunaWindow(ProjectId, Settings, StateSync);
 
+			LunaWindow.WarehouseCtrl = WarehouseCtrl;
 			LunaWindow.Closed += LunaWindow_Closed;
 			LunaWindow.WantsInteraction += User_WantsInteraction;
 			LunaWindow.Show();

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
-using UI.Controls.AppMenu;
+using static UI.Controls.AppMenu;
 using UI.Interfaces;
 using WF = System.Windows.Forms;
 using WFTrayIconSource = System.Drawing.Icon;
@@ -84,7 +84,7 @@ public class SysTrayController : IDisposable
 
         var mainGroup = new ToolStripMenuItem("Luna Controls") { Visible = false }; // Not yet needed
         var systemInfo = new ToolStripMenuItem($"About {AppRef.Resources["UI.ProjectName"]}");
-        systemInfo.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.SystemInfo);
+        systemInfo.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.About);
         ConnStateItem = new ToolStripMenuItem(" Connection: Disconnected") { Enabled = false };
         ShowPrefsItem = new ToolStripMenuItem("Preferences") { Enabled = PrefsEnabled };
         ShowPrefsItem.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.Prefs);
@@ -118,7 +118,7 @@ public class SysTrayController : IDisposable
         _ = menu.Items.Add(ShowPrefsItem);
 
         var checkForUpdates = new ToolStripMenuItem("Check for updates...");
-        checkForUpdates.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.Updates);
+        checkForUpdates.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.UpdatesCheck);
         _ = menu.Items.Add(checkForUpdates);
 
         _ = menu.Items.Add(new ToolStripSeparator());
@@ -161,13 +161,13 @@ public class SysTrayController : IDisposable
     {
         var group = new ToolStripMenuItem("Diagnostics");
         var logs = new ToolStripMenuItem("Reveal Log Files");
-        logs.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.RevealLogs);
+        logs.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.Logs);
         var checkDeps = new ToolStripMenuItem("Check for missing dependencies...");
-        checkDeps.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.CheckForDeps);
+        checkDeps.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.DepsCheck);
         var retinaTest = new ToolStripMenuItem("Retina performance test");
         retinaTest.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.RetinaTest);
         var report = new ToolStripMenuItem("Generate diagnostic report");
-        report.Click += (sender, e) => AppRef.User_WantsInteraction(this, DesiredInteraction.GenerateReport);
+        report.Click += (sender, e) => AppRef.User_WantsInteraction(this, DesiredInteraction.DiagnosticReport);
 
         // Both are created here rather than in the constructor, so ShowDebugMenu depends on this
         // having run first.
