@@ -110,7 +110,7 @@ namespace Liquid
         /// <summary>
         /// Get-only, so it can only be assigned during construction.
         /// </summary>
-        bool ILuna.AllowDebugActions { get; }
+        bool ILuna.AllowDebugActions { get; } = CheckLunaDebugEnable();
 
         bool ILuna.IsPlugged => GetBoolProp(LunaIsPluggedKey);
         /// <summary>
@@ -312,6 +312,35 @@ namespace Liquid
         /// </summary>
         private Int32 RecvStopTimeoutMs { get; }
         private Task RecvTask { get; }
+
+        /// <summary>
+        /// Subscribes to the runtime's changes and receives them on a task of its own until
+        /// disposed.
+        /// </summary>
+        public unsafe GlobalState(LiquidFFI.liquid_runtime* backend)
+        {
+            _backend = backend;
+            RecvTimeoutMs = 100;
+            RecvStopTimeoutMs = 1000;
+            fixed (LiquidFFI.liquid_runtime_subscriber** subscriber = &_subscriber)
+            {
+                var result = new Result(LiquidFFI.Methods.liquid_runtime_subscriber_new(backend, subscriber));
+                if (!result.IsOk)
+                {
+                    throw new LiquidException("failed to subscribe to the global state", result);
+                }
+            }
+            AccessoriesWarehouse = new LiquidBridge.AccessoriesWarehouse(this);
+
+            RecvCancellationSwitch = new CancellationTokenSource();
+            RecvTask = Task.Run(() =>
+            {
+                while (!RecvCancellationSwitch.IsCancellationRequested)
+                {
+                    Recv();
+                }
+            });
+        }
 
         /// <summary>
         /// Static, and touches no instance handle. Failure is logged, not thrown. The app info is

@@ -118,6 +118,62 @@ namespace Liquid
             return appInfo;
         }
 
+        /// <summary>
+        /// Takes the app mutex first: when another instance holds it, that one is woken up and
+        /// this throws with LiquidResultInstaceAlreadyRunning. Then starts the engine, with the
+        /// state sync kept in the bundle's local folder, and creates the server manager.
+        /// </summary>
+        public Server(BundleID bundleID, string sentryDSN, Version version)
+        {
+            AppMutexClient = new AppMutexClient(MutexPort(bundleID));
+            if (!AppMutexClient.Acquire(MutexSetupTimeout, MutexWaitForShutdownSleep))
+            {
+                AppMutexClient.Dispose();
+                AppMutexClient = null;
+                throw new LiquidException("another instance is already running",
+                    new Result(new liquid_result_t { code = liquid_result_code_t.LiquidResultInstaceAlreadyRunning }));
+            }
+            AppMutexClient.WokenUp += (_, _) => OnWokenUp();
+            AppMutexClient.InstructedToShutDown += (_, _) => OnInstructedToShutDown();
+
+            try
+            {
+                var bundleId = Utils.ToCString(bundleID.ToString());
+                var stateSyncPath = Storage.LocalAppDataFolder(bundleID);
+                _logger = LiquidStartup(bundleId, Utils.ToCString(sentryDSN), Utils.ToCString(stateSyncPath), Utils.ToCString(version.ToString()));
+
+                liquid_appinfo_t* appInfo = CreateAppInfo(bundleId, Utils.ToCString(version.ToString(3)), Utils.ToCString(version.Revision.ToString()));
+                liquid_server_manager_t* server;
+                Result result = new(Methods.liquid_server_manager_new(appInfo, &server));
+                Methods.liquid_appinfo_free(appInfo);
+                if (!result.IsOk)
+                {
+                    throw new LiquidException("Failed to create server", result);
+                }
+                _server = server;
+            }
+            catch
+            {
+                // Releases the mutex and the engine, so a new Server can be made after a fix.
+                Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Each app gets its own port, the same in every process: 49152 + its bundle id's FNV-1a
+        /// hash modulo 16000.
+        /// </summary>
+        private static int MutexPort(BundleID bundleID)
+        {
+            uint hash = 2166136261;
+            foreach (char c in bundleID.ToString())
+            {
+                hash = (hash ^ c) * 16777619;
+            }
+            return 49152 + (int)(hash % 16000);
+        }
+
         public event EventHandler WokenUp;
         public event EventHandler InstructedToShutDown;
         private AppMutexClient AppMutexClient { get; set; }
