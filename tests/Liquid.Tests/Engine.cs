@@ -1,0 +1,84 @@
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using LiquidFFI;
+using UI.Interfaces;
+using Xunit;
+
+// The engine stand-in keeps process-wide state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Liquid.Tests;
+
+/// <summary>
+/// One running Server for the whole run, as the app makes it, and a client that speaks the
+/// stand-in's text lines.
+/// </summary>
+static class Engine
+{
+    public static readonly BundleID Bundle = new() { Qualifier = "com", Organization = "garderix", Application = "LiquidTests" };
+
+    static readonly Lazy<Server> server = new(() =>
+    {
+        var s = new Server(Bundle, "", new Version(1, 2, 3, 4));
+        s.Start();
+        s.SetConnectivityEnabled(true);
+        return s;
+    });
+
+    public static Server Server => server.Value;
+    public static GlobalState State => Server.GlobalState;
+
+    /// <summary>
+    /// The stand-in reads its settings with getenv, which Environment.SetEnvironmentVariable does not
+    /// reach.
+    /// </summary>
+    [DllImport("libc")]
+    public static extern int setenv(string name, string value, int overwrite);
+
+    public static void WaitFor(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Thread.Sleep(20);
+        }
+    }
+
+    public static T WaitFor<T>(TaskCompletionSource<T> source)
+    {
+        Assert.True(source.Task.Wait(TimeSpan.FromSeconds(5)), "timed out");
+        return source.Task.Result;
+    }
+
+    /// <summary>
+    /// Connects to the port in the QR string, as a client that scanned it does.
+    /// </summary>
+    public static Client Connect()
+    {
+        WaitFor(() => Server.QrString != null);
+        var client = new Client(new TcpClient("127.0.0.1", new Uri(Server.QrString!).Port));
+        return client;
+    }
+
+    public static liquid_server_manager_event_type_t Event(string name) =>
+        Enum.Parse<liquid_server_manager_event_type_t>("liquid_server_manager_event_type_t_" + name);
+}
+
+sealed class Client : IDisposable
+{
+    readonly TcpClient tcp;
+    readonly StreamReader reader;
+    readonly StreamWriter writer;
+
+    public Client(TcpClient tcp)
+    {
+        this.tcp = tcp;
+        reader = new StreamReader(tcp.GetStream());
+        writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true };
+    }
+
+    public void Send(string line) => writer.WriteLine(line);
+    public string? Read() => reader.ReadLine();
+    public void Dispose() => tcp.Dispose();
+}

@@ -1,0 +1,152 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using LiquidFFI;
+using Xunit;
+
+namespace Liquid.Tests;
+
+public class AppMutexTests
+{
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void ShutdownFromAnInstallerRaisesInstructedToShutDown()
+    {
+        int port = FreePort();
+        using var holder = new AppMutexClient(port);
+        var shutdown = new TaskCompletionSource<bool>();
+        holder.InstructedToShutDown += (_, _) => shutdown.TrySetResult(true);
+        Assert.True(holder.Acquire(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(100)));
+
+        Assert.Equal(AppMutexClient.OkMsg, AppMutexClient.Send(port, AppMutexClient.ShutdownMsg));
+        Assert.True(Engine.WaitFor(shutdown));
+        using var second = new AppMutexClient(port);
+        Assert.False(second.Acquire(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(100)));
+    }
+
+    [Fact]
+    public void AnOversizedMessageIsCutToTheBuffer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var sender = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var receiver = listener.AcceptTcpClient();
+        sender.GetStream().Write(new byte[] { 200 }.Concat(Enumerable.Range(0, 200).Select(i => (byte)i)).ToArray());
+
+        var buffer = new byte[128];
+        int read = receiver.GetStream().ReadByteSizePrefixed(buffer);
+
+        Assert.Equal(128, read);
+        Assert.Equal(127, buffer[127]);
+        Assert.Equal(128, receiver.GetStream().ReadByte());
+        listener.Stop();
+    }
+}
+
+public class NamedPipeTests
+{
+    [Fact]
+    public void MessagesMakeTheRoundTripWithTheHelper()
+    {
+        string name = $"liquid-test-{Environment.ProcessId}";
+        string path = Path.Combine(Environment.GetEnvironmentVariable("TMPDIR") ?? "/tmp", name);
+        File.Delete(path);
+        using var helper = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        helper.Bind(new UnixDomainSocketEndPoint(path));
+        helper.Listen();
+
+        using var pipe = NamedPipeClientStream.Connect($@"\\.\pipe\{name}", TimeSpan.FromSeconds(2))!;
+        using var peer = new NetworkStream(helper.Accept(), ownsSocket: true);
+        Assert.False(pipe.SendMsgWithTimeout("install HidDriver"u8.ToArray(), TimeSpan.FromSeconds(1)));
+        var line = new StreamReader(peer).ReadLine();
+        peer.Write("Finished\n"u8);
+
+        Assert.Equal("install HidDriver", line);
+        Assert.Equal("Finished", pipe.RecvMsgWithTimeout(TimeSpan.FromSeconds(2)));
+        Assert.Null(pipe.RecvMsgWithTimeout(TimeSpan.FromMilliseconds(50)));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void ConnectingWhereNothingListensThrows()
+    {
+        var e = Assert.Throws<LiquidException>(() => NamedPipeClientStream.Connect("nobody-listens-here", TimeSpan.FromMilliseconds(100)));
+        Assert.Equal(liquid_result_code_t.LiquidResultExternalSocketError, e.Result.Code);
+    }
+}
+
+public class DeviceSetupTests
+{
+    static List<LunaDeviceSetupController.DeviceSetupEvent> RunSetup()
+    {
+        var events = new List<LunaDeviceSetupController.DeviceSetupEvent>();
+        var controller = new LunaDeviceSetupController();
+        controller.UpdateEvent += (_, e) => events.Add(e);
+        Assert.True(controller.Start(Engine.Server).Wait(TimeSpan.FromSeconds(5)));
+        return events;
+    }
+
+    [Fact]
+    public void ProgressThenCompleteWhileLunaIsPlugged()
+    {
+        ((UI.Interfaces.ILuna)Engine.State).MockPlugged(true);
+
+        var events = RunSetup();
+
+        Assert.Equal(liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Complete, events.Last().EventType);
+        Assert.All(events.SkipLast(1), e => Assert.Equal(liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Progress, e.EventType));
+        Assert.Equal(new[] { 0.25f, 0.5f, 0.75f, 1f }, events.SkipLast(1).Select(e => e.Progress));
+    }
+
+    [Fact]
+    public void FailsWithItsReasonWhenLunaIsUnplugged()
+    {
+        ((UI.Interfaces.ILuna)Engine.State).MockPlugged(false);
+
+        var failure = Assert.Single(RunSetup());
+
+        Assert.Equal(liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Failed, failure.EventType);
+        Assert.Equal("Luna is unplugged", failure.FailureMsg);
+    }
+}
+
+public class EngineQueriesTests
+{
+    [Fact]
+    public void NetworksReportTheFirstInterfaceInUse()
+    {
+        var inUse = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus != OperationalStatus.Down && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => (n.Name, a.Address)))
+            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+            .ToList();
+
+        Assert.Equal(inUse.Select(a => a.Name).FirstOrDefault(), Networks.GetConnected());
+        Assert.Equal(inUse.Select(a => a.Address).FirstOrDefault(), Networks.GetMainIp());
+    }
+
+    [Fact]
+    public void RetinaProfilerMeasuresFramesPerSecond()
+    {
+        Assert.True(RetinaProfiler.FPSPerformance() > 0);
+    }
+
+    [Fact]
+    public unsafe void ResultTextAndPanicRule()
+    {
+        Assert.Equal("Success", new Result(new liquid_result_t()).ToString());
+        Assert.Equal("LiquidResultEmptyChannel", new Result(new liquid_result_t { code = liquid_result_code_t.LiquidResultEmptyChannel }).ToString());
+
+        var panic = Assert.Throws<LiquidException>(() => new Result(Methods.liquid_panic_test()));
+        Assert.Equal(liquid_result_code_t.LiquidResultRustPanicError, panic.Result.Code);
+        Assert.Equal("Rust Liquid has panicked: Rust Panic: panic test", panic.Message);
+    }
+}
