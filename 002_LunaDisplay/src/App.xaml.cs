@@ -2,8 +2,6 @@ using System.Windows;
 using Liquid;
 using UI.Interfaces;
 using UI.Logic;
-using UI.UserInterface;
-using UI.Windows;
 
 namespace LunaDisplay {
 	public partial class App : LiquidApp {

@@ -12,6 +12,15 @@ namespace UI
             InitializeComponent();
             Closing += VitalsWindow_Closing;
             DpiChanged += VitalsWindow_DpiChanged;
+            Browser.DocumentStream = typeof(VitalsWindow).Assembly.GetManifestResourceStream("UI.Resources.Vitals.html");
+        }
+
+        /// <summary>
+        /// Shows the connection's latest network quality on the page, once it is loaded.
+        /// </summary>
+        public void UpdateQuality(double rtt, double lastRtt, double signalRtt, double throughput, double lastThroughput)
+        {
+            Browser.Document?.InvokeScript("updateQuality", new object[] { rtt, lastRtt, signalRtt, throughput, lastThroughput });
         }
 
         private void VitalsWindow_Closing(object sender, CancelEventArgs e)
