@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using UI.Controls;
@@ -61,6 +62,19 @@ namespace UI
             Close();
         }
 
+        /// <summary>
+        /// Brings the window back whether it was hidden or minimized.
+        /// </summary>
+        public new void Activate()
+        {
+            Show();
+            if (WindowState == WindowState.Minimized)
+            {
+                SystemCommands.RestoreWindow(this);
+            }
+            base.Activate();
+        }
+
         private void MenuButton_Click(object sender, RoutedEventArgs e)
         {
             AppMenu.PlacementTarget = (UIElement)sender;
@@ -100,10 +114,13 @@ namespace UI
             bar.AppendChild(closeButton);
             bar.AppendChild(title);
 
+            var content = new FrameworkElementFactory(typeof(AdornerDecorator));
+            content.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+
             var root = new FrameworkElementFactory(typeof(DockPanel));
             root.SetValue(Panel.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
             root.AppendChild(bar);
-            root.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            root.AppendChild(content);
 
             return new ControlTemplate(typeof(AstroWindow)) { VisualTree = root };
         }

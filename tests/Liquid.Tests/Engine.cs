@@ -19,6 +19,7 @@ static class Engine
 
     static readonly Lazy<Server> server = new(() =>
     {
+        setenv("LIQUID_LUNA_DEBUG", "1", 1);
         var s = new Server(Bundle, "", new Version(1, 2, 3, 4));
         s.Start();
         s.SetConnectivityEnabled(true);

@@ -22,6 +22,12 @@ public class GlobalStateTests
     }
 
     [Fact]
+    public void DebugActionsAreAllowedWhenTheEngineEnablesThem()
+    {
+        Assert.True(State.AllowDebugActions);
+    }
+
+    [Fact]
     public void ResetToSuggestedRestoresSuggestedValues()
     {
         State.TeleprompterMode = true;

@@ -133,6 +133,26 @@ public class EngineQueriesTests
         Assert.Equal(inUse.Select(a => a.Address).FirstOrDefault(), Networks.GetMainIp());
     }
 
+    // The geometry types are reached by reflection: the tests compile without WindowsBase.
+    static object Geometry(string type, params object[] args) =>
+        Activator.CreateInstance(Type.GetType($"System.Windows.{type}, WindowsBase")!, args)!;
+
+    static double[] Bounds(object rect) =>
+        new[] { "X", "Y", "Width", "Height" }.Select(name => (double)rect.GetType().GetProperty(name)!.GetValue(rect)!).ToArray();
+
+    [Fact]
+    public void SelectionMathsComeFromTheEngine()
+    {
+        var calc = Activator.CreateInstance(typeof(StargateCalc), Geometry("Size", 800d, 600d))!;
+        var monitor = Geometry("Size", 1920d, 1080d);
+
+        var full = typeof(StargateCalc).GetMethod("FullscreenRect")!.Invoke(calc, new[] { monitor })!;
+        var zoomed = typeof(StargateCalc).GetMethod("ZoomedClientRect")!.Invoke(calc, new[] { monitor, Geometry("Point", 2d, 2d), 2f })!;
+
+        Assert.Equal(new[] { 0d, -180d, 1920d, 1440d }, Bounds(full));
+        Assert.Equal(new[] { 560d, 240d, 800d, 600d }, Bounds(zoomed));
+    }
+
     [Fact]
     public void RetinaProfilerMeasuresFramesPerSecond()
     {

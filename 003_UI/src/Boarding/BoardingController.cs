@@ -37,6 +37,11 @@ namespace UI.Boarding
                 Content = View,
                 WarehouseCtrl = warehouseCtrl
             };
+            UI.AppMenu.ManualWiFiEnabled = true;
+            // The app lives on in the tray: closing the window hides it until the tray brings it
+            // back, and the menu's Exit quits the app.
+            UI.Closing += UI_Closing;
+            UI.AppMenu.WantsExit += (_, _) => Application.Current.Shutdown();
 
             foreach (var page in Pages)
             {
@@ -60,6 +65,7 @@ namespace UI.Boarding
 
         public void Stop()
         {
+            UI.Closing -= UI_Closing;
             foreach (var page in Pages)
             {
                 page.WantsToGoForward -= Page_WantsToGoForward;
@@ -121,6 +127,12 @@ namespace UI.Boarding
             {
                 HasReachedDiscovery?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        private void UI_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
+            UI.Hide();
         }
 
         private void Page_WantsResize(object? sender, WantsResizeArgs e)
