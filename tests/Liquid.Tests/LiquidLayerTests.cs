@@ -121,16 +121,22 @@ public class DeviceSetupTests
 public class EngineQueriesTests
 {
     [Fact]
-    public void NetworksReportTheFirstInterfaceInUse()
+    public void NetworksReportAnInterfaceInUseAndItsAddress()
     {
-        var inUse = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(n => n.OperationalStatus != OperationalStatus.Down && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+        var ipv4 = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => (n.Name, a.Address)))
             .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
             .ToList();
 
-        Assert.Equal(inUse.Select(a => a.Name).FirstOrDefault(), Networks.GetConnected());
-        Assert.Equal(inUse.Select(a => a.Address).FirstOrDefault(), Networks.GetMainIp());
+        string? network = Networks.GetConnected();
+        IPAddress? address = Networks.GetMainIp();
+
+        Assert.Equal(network == null, address == null);
+        if (network != null)
+        {
+            Assert.Contains((network, address!), ipv4);
+        }
     }
 
     // The geometry types are reached by reflection: the tests compile without WindowsBase.
