@@ -306,33 +306,35 @@ static void notify(const char *key)
 	}
 }
 
+/* Called with mu held: the entry of key, when it holds values of the given type. */
+static liquid_result_t lookup(const char *key, int32_t tag, entry_t **e)
+{
+	*e = find(key);
+	if (!*e)
+		return err(LiquidResultInvalidArgument, "no key %s", key);
+	if ((*e)->tag != tag)
+		return err(LiquidResultInvalidArgument, "%s does not hold values of type %d", key, tag);
+	return ok();
+}
+
 static liquid_result_t get_value(const char *key, int32_t tag, double *num, char **json)
 {
+	entry_t *e;
 	pthread_mutex_lock(&mu);
-	entry_t *e = find(key);
-	liquid_result_t r = ok();
-	if (!e)
-		r = err(LiquidResultInvalidArgument, "no key %s", key);
-	else if (e->tag != tag)
-		r = err(LiquidResultInvalidArgument, "%s is not of the requested type", key);
-	else if (json)
-		*json = strdup(e->json);
-	else
-		*num = e->num;
+	liquid_result_t r = lookup(key, tag, &e);
+	if (r.code == LiquidResultSuccess) {
+		if (json) *json = strdup(e->json); else *num = e->num;
+	}
 	pthread_mutex_unlock(&mu);
 	return r;
 }
 
 static liquid_result_t set_value(const char *key, int32_t tag, double num, const char *json)
 {
+	entry_t *e;
 	pthread_mutex_lock(&mu);
-	entry_t *e = find(key);
-	liquid_result_t r = ok();
-	if (!e)
-		r = err(LiquidResultInvalidArgument, "no key %s", key);
-	else if (e->tag != tag)
-		r = err(LiquidResultInvalidArgument, "%s is not of the given type", key);
-	else {
+	liquid_result_t r = lookup(key, tag, &e);
+	if (r.code == LiquidResultSuccess) {
 		if (json) { free(e->json); e->json = strdup(json); } else e->num = num;
 		notify(key);
 	}
