@@ -138,8 +138,17 @@ namespace Liquid
             }
         }
 
-        public override void BoardingReachedDiscovery(object sender, EventArgs e) =>
+        /// <summary>
+        /// Turns connectivity on; when it already was, the QR code it gave is shown again.
+        /// </summary>
+        public override void BoardingReachedDiscovery(object sender, EventArgs e)
+        {
             SetConnectivityEnabled(true);
+            if (Server.QrString != null)
+            {
+                DiscoveryPage?.ShowQrCode(Server.QrString, Server.QrCode);
+            }
+        }
 
         protected override void SetConnectivityEnabled(bool enabled) =>
             Server.SetConnectivityEnabled(enabled);
@@ -241,7 +250,10 @@ namespace Liquid
             catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is OperationCanceledException)
             {
                 Logger.ErrorMessage($"diagnostic report failed: {error.Message}");
-                File.Delete(report);
+                if (File.Exists(report))
+                {
+                    File.Delete(report);
+                }
                 return null;
             }
         });
