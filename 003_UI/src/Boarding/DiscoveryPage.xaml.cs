@@ -23,8 +23,8 @@ namespace UI.Boarding
             WarehouseCtrl = warehouseCtrl;
             InitializeComponent();
 
-            SettingsRef.PropertyChanged += Settings_PropertyChanged;
-            WarehouseCtrl.PropertyChanged += Warehouse_PropertyChanged;
+            SettingsRef.PropertyChanged += Links_PropertyChanged;
+            WarehouseCtrl.PropertyChanged += Links_PropertyChanged;
             UpdateLinks();
         }
 
@@ -48,10 +48,10 @@ namespace UI.Boarding
             NetworkName.Text = networkName == null ? "This PC is not connected to a network" : $"Network: {networkName}";
         }
 
-        private void Settings_PropertyChanged(object? sender, PropertyChangedEventArgs e) =>
-            Dispatcher.Invoke(UpdateLinks);
-
-        private void Warehouse_PropertyChanged(object? sender, PropertyChangedEventArgs e) =>
+        /// <summary>
+        /// The settings and the store may change off the UI thread.
+        /// </summary>
+        private void Links_PropertyChanged(object? sender, PropertyChangedEventArgs e) =>
             Dispatcher.Invoke(UpdateLinks);
 
         private void UpdateLinks()
