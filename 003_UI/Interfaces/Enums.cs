@@ -47,8 +47,7 @@ namespace UI.Interfaces
         NotConnected,
         Weak,
         Medium,
-        Strong,
-        VeryGood
+        Strong
     }
 
     public enum CursorRenderingType

@@ -346,6 +346,7 @@ public abstract class StargateApp : System.Windows.Application
 		{
 			StargateCtrl.Reset(selectedMonitor,
 							   monitors.Where((_, idx) => idx != selectedMonitorIdx));
+			StargateCtrl.StarGateWindow.WantsInteraction += User_WantsInteraction;
 
 			// StateSync's selection is re-expressed in the new window's units, because DPI can
 			// differ per monitor.
@@ -428,7 +429,7 @@ public abstract class StargateApp : System.Windows.Application
 
 	private void GoBackToPlugPage() {
 		Dispatcher.Invoke(
-			() => BoardingCtrl.Reset(Settings.Boarded ? 0 : 1)
+			() => BoardingCtrl.Reset(BoardingCtrl.Pages.IndexOf(LunaBoardingPlugPage))
 		);
 	}
 
@@ -506,10 +507,12 @@ public abstract class StargateApp : System.Windows.Application
 				Topmost = true,
 				Width = 920,
 				Height = 550,
-				Background = (Brush)Resources["UI.Boarding.BackgroundMaterial"]
+				Background = (Brush)Resources["UI.Boarding.BackgroundMaterial"],
+				WarehouseCtrl = WarehouseCtrl
 			};
 
 			MissingDepsWindow.Closed += OnMissingDepsWindowClosed;
+			((AstroWindow)MissingDepsWindow).WantsInteraction += User_WantsInteraction;
 
 			// The dependency scan runs off the UI thread, with connectivity turned off first. The
 			// closed handler turns connectivity back on.

@@ -49,7 +49,7 @@ public class StateSyncMock : IStateSync
     /// Link type and strength are fixed, so LinkTypeOrStrengthChanged is never raised.
     /// </summary>
     public DataLinkType CurrentDataLinkType => DataLinkType.Ethernet;
-    public SignalStrength SignalStrength => SignalStrength.VeryGood;
+    public SignalStrength SignalStrength => SignalStrength.Strong;
     public event EventHandler? LinkTypeOrStrengthChanged;
 
     public bool OfficeMode { get; set; } = false;

@@ -81,7 +81,7 @@ namespace Liquid
             }
             WarehouseCtrl = new AccessoriesWarehouseCtrl(StateSync);
             SysTrayCtrl = new SysTrayController(this);
-            ConnectedUIFirstShown += (_, _) => SysTrayCtrl.PrefsEnabled = true;
+            ConnectedUIFirstShown += (_, _) => Dispatcher.Invoke(() => SysTrayCtrl.PrefsEnabled = true);
 
             Server.Start();
             InitBoarding();
@@ -144,7 +144,7 @@ namespace Liquid
         public override void BoardingReachedDiscovery(object sender, EventArgs e)
         {
             SetConnectivityEnabled(true);
-            if (Server.QrString != null)
+            if (Server.QrCode != null)
             {
                 DiscoveryPage?.ShowQrCode(Server.QrString, Server.QrCode);
             }
@@ -201,7 +201,9 @@ namespace Liquid
                 {
                     using var http = new HttpClient();
                     var appInstaller = XDocument.Parse(await http.GetStringAsync(FallbackUpdatesURL));
-                    var available = System.Version.Parse(appInstaller.Root!.Attribute("Version")!.Value);
+                    // The root's Version is the installer file's own; the app's is on its main package.
+                    var main = appInstaller.Root!.Elements().First(element => element.Name.LocalName is "MainBundle" or "MainPackage");
+                    var available = System.Version.Parse(main.Attribute("Version")!.Value);
                     if (available > Version)
                         dialog.ShowAvailable();
                     else

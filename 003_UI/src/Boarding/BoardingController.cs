@@ -16,7 +16,7 @@ namespace UI.Boarding
         public event EventHandler? PageChanged;
         public event EventHandler? HasReachedDiscovery;
 
-        private List<BoardingPage> Pages { get; }
+        public List<BoardingPage> Pages { get; }
         private ManualWiFiPage ManualWiFiPage { get; }
         private Frame View { get; }
         private int CurrentIndex { get; set; }
@@ -39,9 +39,20 @@ namespace UI.Boarding
             };
             UI.AppMenu.ManualWiFiEnabled = true;
             // The app lives on in the tray: closing the window hides it until the tray brings it
-            // back, and the menu's Exit quits the app.
+            // back. The menu's Exit closes it too, then asks whether to quit the app; a No brings
+            // the window back.
             UI.Closing += UI_Closing;
-            UI.AppMenu.WantsExit += (_, _) => Application.Current.Shutdown();
+            UI.AppMenu.WantsExit += (_, _) =>
+            {
+                if (new ExitDialog().ShowDialog() == true)
+                {
+                    Application.Current.Shutdown();
+                }
+                else
+                {
+                    UI.Activate();
+                }
+            };
 
             foreach (var page in Pages)
             {
@@ -89,6 +100,7 @@ namespace UI.Boarding
         public void MoveToManualWiFi(object sender, EventArgs e)
         {
             Show(ManualWiFiPage);
+            UI.Activate();
         }
 
         private void Page_WantsToGoForward(object? sender, EventArgs e)

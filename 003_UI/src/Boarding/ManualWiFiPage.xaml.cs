@@ -20,7 +20,7 @@ namespace UI.Boarding
 
         public void SetIpInfo(IPAddress address)
         {
-            IpText.Text = address.ToString();
+            IpText.Text = address?.ToString();
         }
 
         public override void ResetUI()
