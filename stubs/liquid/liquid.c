@@ -3,7 +3,8 @@
  * app loads the engine's own liquid.dll). It has every function LiquidFFI.Methods declares and does
  * the work plainly:
  * - a typed key/value runtime store, seeded with suggested values, whose writes queue an event for
- *   each subscriber;
+ *   each subscriber; the values the user sets are kept in statesync.values under the state-sync
+ *   path and read back at start-up;
  * - UI, services and Stargate settings kept in a file under the state-sync path ($HOME before
  *   start-up); a log file in the bundle's local data folder;
  * - monitors from LIQUID_MONITORS ("x,y,w,h,scale;..."), missing dependencies from
@@ -12,7 +13,8 @@
  * - networks and IPv4 addresses from getifaddrs, named pipes as Unix sockets in $TMPDIR;
  * - the server manager listening on 127.0.0.1 (LIQUID_CLIENT_PORT, default any free port) for one
  *   client at a time that speaks text lines: "PAIR name", "VIDEO w h scale monitor x y w h",
- *   "QUALITY rtt last_rtt signal_rtt throughput last_throughput", "INCOMPATIBLE".
+ *   "QUALITY rtt last_rtt signal_rtt throughput last_throughput", "LINK type strength",
+ *   "INCOMPATIBLE".
  */
 #define _GNU_SOURCE
 #include <arpa/inet.h>
@@ -109,19 +111,26 @@ static int log_level;
 typedef struct { char *path; int level; FILE *file; } liquid_logger_t;
 typedef struct { char *bundle, *version, *build; } liquid_appinfo_t;
 
+static void load_state_sync(const char *dir);
+
 void liquid_startup(const char *sentry_dsn, const char *log_path, const char *sync_path, const char *release)
 {
 	(void)sentry_dsn; (void)log_path; (void)release;
+	pthread_mutex_lock(&mu);
 	free(state_sync_path);
 	state_sync_path = sync_path ? strdup(sync_path) : NULL;
 	if (state_sync_path)
 		mkdirs(state_sync_path);
+	load_state_sync(state_sync_path);
+	pthread_mutex_unlock(&mu);
 }
 
 void liquid_shutdown(void)
 {
+	pthread_mutex_lock(&mu);
 	free(state_sync_path);
 	state_sync_path = NULL;
+	pthread_mutex_unlock(&mu);
 }
 
 /* The bundle's folder where .NET puts LocalApplicationData on Linux. */
@@ -273,6 +282,7 @@ typedef struct { int unused; } liquid_runtime;
 
 static liquid_runtime_subscriber *subscribers;
 
+/* Called with mu held, as every use of the store is. */
 static void seed_store(void)
 {
 	static int seeded;
@@ -306,6 +316,76 @@ static void notify(const char *key)
 	}
 }
 
+static void state_sync_file(const char *dir, const char *name, char *out, size_t size)
+{
+	snprintf(out, size, "%s/%s", dir ? dir : getenv("HOME"), name);
+}
+
+/* Called with mu held: the values the user can change, one "key=value" line each, JSON for the
+ * custom ones. */
+static void save_state_sync(const char *dir)
+{
+	char path[4096];
+	state_sync_file(dir, "statesync.values", path, sizeof path);
+	FILE *f = fopen(path, "w");
+	if (!f)
+		return;
+	for (size_t i = 0; i < STORE_LEN; i++) {
+		if (!store[i].is_setting)
+			continue;
+		if (store[i].tag == TagCustom)
+			fprintf(f, "%s=%s\n", store[i].key, store[i].json);
+		else
+			fprintf(f, "%s=%g\n", store[i].key, store[i].num);
+	}
+	fclose(f);
+}
+
+/* Called with mu held: puts the values the user can change back to their suggested ones. */
+static void reset_settings_entries(int notify_subscribers)
+{
+	seed_store();
+	for (size_t i = 0; i < STORE_LEN; i++) {
+		if (!store[i].is_setting)
+			continue;
+		store[i].num = store[i].seed;
+		if (store[i].seed_json) { free(store[i].json); store[i].json = strdup(store[i].seed_json); }
+		if (notify_subscribers)
+			notify(store[i].key);
+	}
+}
+
+/* Called with mu held: the suggested values, then those kept under dir. */
+static void load_state_sync(const char *dir)
+{
+	char path[4096], line[4096];
+	reset_settings_entries(0);
+	state_sync_file(dir, "statesync.values", path, sizeof path);
+	FILE *f = fopen(path, "r");
+	if (!f)
+		return;
+	while (fgets(line, sizeof line, f)) {
+		char *value = strchr(line, '=');
+		if (!value)
+			continue;
+		*value++ = 0;
+		value[strcspn(value, "\n")] = 0;
+		entry_t *e = find(line);
+		if (!e || !e->is_setting)
+			continue;
+		if (e->tag == TagCustom) { free(e->json); e->json = strdup(value); } else e->num = atof(value);
+	}
+	fclose(f);
+}
+
+/* Called with mu held: a changed entry is announced, and kept when the user sets it. */
+static void changed(entry_t *e)
+{
+	notify(e->key);
+	if (e->is_setting)
+		save_state_sync(state_sync_path);
+}
+
 /* Called with mu held: the entry of key, when it holds values of the given type. */
 static liquid_result_t lookup(const char *key, int32_t tag, entry_t **e)
 {
@@ -336,7 +416,7 @@ static liquid_result_t set_value(const char *key, int32_t tag, double num, const
 	liquid_result_t r = lookup(key, tag, &e);
 	if (r.code == LiquidResultSuccess) {
 		if (json) { free(e->json); e->json = strdup(json); } else e->num = num;
-		notify(key);
+		changed(e);
 	}
 	pthread_mutex_unlock(&mu);
 	return r;
@@ -344,16 +424,19 @@ static liquid_result_t set_value(const char *key, int32_t tag, double num, const
 
 static double get_num(const char *key)
 {
-	double v = 0;
-	liquid_result_t r = get_value(key, find(key)->tag, &v, NULL);
-	free(r.msg);
+	pthread_mutex_lock(&mu);
+	double v = find(key)->num;
+	pthread_mutex_unlock(&mu);
 	return v;
 }
 
 static void set_num(const char *key, double v)
 {
-	liquid_result_t r = set_value(key, find(key)->tag, v, NULL);
-	free(r.msg);
+	pthread_mutex_lock(&mu);
+	entry_t *e = find(key);
+	e->num = v;
+	changed(e);
+	pthread_mutex_unlock(&mu);
 }
 
 static void set_json(const char *key, const char *json)
@@ -442,15 +525,8 @@ void liquid_runtime_event_free(liquid_runtime_event *ev)
 liquid_result_t liquid_statesync_reset(liquid_runtime *rt, uint8_t notify_subscribers)
 {
 	pthread_mutex_lock(&mu);
-	seed_store();
-	for (size_t i = 0; i < STORE_LEN; i++) {
-		if (!store[i].is_setting)
-			continue;
-		store[i].num = store[i].seed;
-		if (store[i].seed_json) { free(store[i].json); store[i].json = strdup(store[i].seed_json); }
-		if (notify_subscribers)
-			notify(store[i].key);
-	}
+	reset_settings_entries(notify_subscribers);
+	save_state_sync(state_sync_path);
 	pthread_mutex_unlock(&mu);
 	return ok();
 }
@@ -462,22 +538,25 @@ void liquid_luna_move_right(void) { set_num("luna.arrangement", 1); }
 
 #define STATE_SYNC_VERSION 1
 
-static void state_sync_file(char *out, size_t size)
-{
-	snprintf(out, size, "%s/statesync.version", state_sync_path ? state_sync_path : getenv("HOME"));
-}
-
-static void write_state_sync_version(void)
+static void write_state_sync_version(const char *dir)
 {
 	char path[4096];
-	state_sync_file(path, sizeof path);
+	state_sync_file(dir, "statesync.version", path, sizeof path);
 	FILE *f = fopen(path, "w");
 	if (f) { fprintf(f, "%d\n", STATE_SYNC_VERSION); fclose(f); }
 }
 
+/* Starts the state sync afresh in the folder of appinfo's bundle. */
 liquid_result_t liquid_global_state_rebuild(liquid_appinfo_t *appinfo, int32_t origin)
 {
-	write_state_sync_version();
+	char dir[4096];
+	bundle_data_dir(appinfo->bundle, dir, sizeof dir);
+	mkdirs(dir);
+	pthread_mutex_lock(&mu);
+	reset_settings_entries(1);
+	save_state_sync(dir);
+	write_state_sync_version(dir);
+	pthread_mutex_unlock(&mu);
 	return ok();
 }
 
@@ -906,6 +985,12 @@ static void handle_line(liquid_server_manager_t *m, char *line)
 			push_event(m, EvQualityUpdate, q);
 		else
 			free(q);
+	} else if (strncmp(line, "LINK ", 5) == 0) {
+		int type, strength;
+		if (sscanf(line + 5, "%d %d", &type, &strength) == 2) {
+			set_num("connectivity.current_data_link_type", type);
+			set_num("connectivity.signal_strength", strength);
+		}
 	} else if (strcmp(line, "INCOMPATIBLE") == 0) {
 		push_event(m, EvIncompatibleNetProtocol, NULL);
 	}
@@ -922,13 +1007,15 @@ static void *serve(void *arg)
 				continue;
 			return NULL;
 		}
-		if (!m->connectivity) {
+		pthread_mutex_lock(&m->lock);
+		int connectivity = m->connectivity;
+		if (connectivity)
+			m->client_fd = fd;
+		pthread_mutex_unlock(&m->lock);
+		if (!connectivity) {
 			close(fd);
 			continue;
 		}
-		pthread_mutex_lock(&m->lock);
-		m->client_fd = fd;
-		pthread_mutex_unlock(&m->lock);
 		push_event(m, EvClientConnected, calloc(1, sizeof(liquid_conn_data_t)));
 		char buf[1024];
 		size_t len = 0;
@@ -953,6 +1040,8 @@ static void *serve(void *arg)
 		m->pending_pair = NULL;
 		pthread_mutex_unlock(&m->lock);
 		close(fd);
+		set_num("connectivity.current_data_link_type", 0);
+		set_num("connectivity.signal_strength", 0);
 		push_event(m, EvClientDisconnected, NULL);
 	}
 }
@@ -961,7 +1050,9 @@ liquid_result_t liquid_server_manager_new(liquid_appinfo_t *appinfo, liquid_serv
 {
 	char path[4096];
 	int version = 0;
-	state_sync_file(path, sizeof path);
+	pthread_mutex_lock(&mu);
+	state_sync_file(state_sync_path, "statesync.version", path, sizeof path);
+	pthread_mutex_unlock(&mu);
 	FILE *f = fopen(path, "r");
 	if (f) {
 		if (fscanf(f, "%d", &version) != 1)
@@ -970,7 +1061,9 @@ liquid_result_t liquid_server_manager_new(liquid_appinfo_t *appinfo, liquid_serv
 	}
 	if (version > STATE_SYNC_VERSION)
 		return err(LiquidResultStateSyncDowngradeError, "state sync version %d is newer than %d", version, STATE_SYNC_VERSION);
-	write_state_sync_version();
+	pthread_mutex_lock(&mu);
+	write_state_sync_version(state_sync_path);
+	pthread_mutex_unlock(&mu);
 
 	liquid_server_manager_t *m = calloc(1, sizeof *m);
 	m->bundle = strdup(appinfo->bundle);
@@ -1019,17 +1112,14 @@ static liquid_server_manager_qrinfo_t *make_qrinfo(int port)
 
 liquid_result_t liquid_server_manager_set_connectivity_enabled(liquid_server_manager_t *m, uint8_t enabled)
 {
-	if (enabled && !m->connectivity) {
-		m->connectivity = 1;
-		push_event(m, EvQrCodeGenerated, make_qrinfo(m->port));
-	} else if (!enabled && m->connectivity) {
-		m->connectivity = 0;
-		pthread_mutex_lock(&m->lock);
-		if (m->client_fd >= 0)
-			shutdown(m->client_fd, SHUT_RDWR);
-		pthread_mutex_unlock(&m->lock);
-		push_event(m, EvServicesStopped, NULL);
-	}
+	pthread_mutex_lock(&m->lock);
+	int toggled = !enabled != !m->connectivity;
+	m->connectivity = enabled != 0;
+	if (toggled && !enabled && m->client_fd >= 0)
+		shutdown(m->client_fd, SHUT_RDWR);
+	pthread_mutex_unlock(&m->lock);
+	if (toggled)
+		push_event(m, enabled ? EvQrCodeGenerated : EvServicesStopped, enabled ? make_qrinfo(m->port) : NULL);
 	return ok();
 }
 
@@ -1185,8 +1275,10 @@ liquid_result_t liquid_server_manager_reset_stargate_prefs(liquid_server_manager
 liquid_result_t liquid_server_manager_send_report(liquid_server_manager_t *m)
 {
 	char line[256];
+	pthread_mutex_lock(&m->lock);
 	snprintf(line, sizeof line, "system report: port %d, connectivity %d, client %s", m->port, m->connectivity,
 		m->client_fd >= 0 ? "connected" : "none");
+	pthread_mutex_unlock(&m->lock);
 	log_info(line);
 	return ok();
 }

@@ -10,24 +10,51 @@ using Xunit;
 namespace Liquid.Tests;
 
 /// <summary>
-/// One running Server for the whole run, as the app makes it, and a client that speaks the
-/// stand-in's text lines.
+/// One running Server at a time, as the app makes it, and a client that speaks the stand-in's text
+/// lines.
 /// </summary>
 static class Engine
 {
     public static readonly BundleID Bundle = new() { Qualifier = "com", Organization = "garderix", Application = "LiquidTests" };
 
-    static readonly Lazy<Server> server = new(() =>
+    /// <summary>
+    /// The run keeps its home and data folders in a fresh temporary folder, so nothing an earlier
+    /// run saved is read back.
+    /// </summary>
+    static Engine()
     {
+        string home = Directory.CreateTempSubdirectory("liquid-tests-").FullName;
+        // .NET names no data folder that does not exist yet.
+        string data = Directory.CreateDirectory(Path.Combine(home, "data")).FullName;
+        foreach (var (name, value) in new[] { ("HOME", home), ("XDG_DATA_HOME", data) })
+        {
+            Environment.SetEnvironmentVariable(name, value);
+            setenv(name, value, 1);
+        }
         setenv("LIQUID_LUNA_DEBUG", "1", 1);
+    }
+
+    static Server? server;
+
+    public static Server Server => server ??= StartServer();
+    public static GlobalState State => Server.GlobalState;
+
+    static Server StartServer()
+    {
         var s = new Server(Bundle, "", new Version(1, 2, 3, 4));
         s.Start();
         s.SetConnectivityEnabled(true);
         return s;
-    });
+    }
 
-    public static Server Server => server.Value;
-    public static GlobalState State => Server.GlobalState;
+    /// <summary>
+    /// Ends the server as the app does on exit; the next use starts a new one.
+    /// </summary>
+    public static void StopServer()
+    {
+        server?.Dispose();
+        server = null;
+    }
 
     /// <summary>
     /// The stand-in reads its settings with getenv, which Environment.SetEnvironmentVariable does not
@@ -35,6 +62,9 @@ static class Engine
     /// </summary>
     [DllImport("libc")]
     public static extern int setenv(string name, string value, int overwrite);
+
+    [DllImport("libc")]
+    public static extern int unsetenv(string name);
 
     public static void WaitFor(Func<bool> condition)
     {

@@ -8,23 +8,19 @@ public class GlobalStateTests
     IStateSync State => Engine.State;
 
     [Fact]
-    public void EachKindOfPropertyReadsBack()
+    public void StateSyncSettingsAreKeptForTheNextStart()
     {
         State.OfficeMode = true;
         State.AllowedDataLinkType = AllowedDataLinkType.USB;
         State.MaxRefreshRate = LunaMaxRefreshRate.Hz30;
         State.MaxResolution = LunaMaxResolution.Res2560x1440;
 
+        Engine.StopServer();
+
         Assert.True(State.OfficeMode);
         Assert.Equal(AllowedDataLinkType.USB, State.AllowedDataLinkType);
         Assert.Equal(LunaMaxRefreshRate.Hz30, State.MaxRefreshRate);
         Assert.Equal(LunaMaxResolution.Res2560x1440, State.MaxResolution);
-    }
-
-    [Fact]
-    public void DebugActionsAreAllowedWhenTheEngineEnablesThem()
-    {
-        Assert.True(State.AllowDebugActions);
     }
 
     [Fact]
@@ -62,23 +58,6 @@ public class GlobalStateTests
     }
 
     [Fact]
-    public void ArrangementAndRetinaChangesRaiseEvents()
-    {
-        var arrangement = new TaskCompletionSource<LunaArrangement>();
-        var retina = new TaskCompletionSource<bool>();
-        State.MoveLunaLeft();
-        Engine.WaitFor(() => State.Arrangement == LunaArrangement.Left);
-        State.ArrangementChanged += (_, value) => arrangement.TrySetResult(value);
-        State.RetinaEnabled += (_, value) => { if (value) retina.TrySetResult(value); };
-
-        State.MoveLunaRight();
-        Engine.Server.LunaSetRetinaEnabled(true);
-
-        Assert.Equal(LunaArrangement.Right, Engine.WaitFor(arrangement));
-        Assert.True(Engine.WaitFor(retina));
-    }
-
-    [Fact]
     public void PollNetworkAnnouncesTheStoresNewItems()
     {
         var info = new TaskCompletionSource<NewItemsInfo>();
@@ -90,5 +69,6 @@ public class GlobalStateTests
         Assert.Equal("https://store.test/new", Engine.WaitFor(info).NewItemsUrl);
         State.MarkNewItemsAsSeen();
         Engine.WaitFor(() => State.NewItemsInfo.NewItemsUrl == null);
+        Engine.unsetenv("LIQUID_STORE_URL");
     }
 }

@@ -40,14 +40,14 @@ public class SettingsTests
     {
         using var settings = NewSettings();
         settings.GPUDiffEnabled = false;
-        settings.HIDEnabled = false;
+        settings.HIDEnabled = true;
         Assert.False(settings.GPUDiffEnabled);
-        Assert.False(settings.HIDEnabled);
+        Assert.True(settings.HIDEnabled);
 
         settings.GPUDiffEnabled = true;
-        settings.HIDEnabled = true;
+        settings.HIDEnabled = false;
         Assert.True(settings.GPUDiffEnabled);
-        Assert.True(settings.HIDEnabled);
+        Assert.False(settings.HIDEnabled);
     }
 
     [Fact]

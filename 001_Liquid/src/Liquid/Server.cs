@@ -164,7 +164,7 @@ namespace Liquid
         /// Each app gets its own port, the same in every process: 49152 + its bundle id's FNV-1a
         /// hash modulo 16000.
         /// </summary>
-        private static int MutexPort(BundleID bundleID)
+        internal static int MutexPort(BundleID bundleID)
         {
             uint hash = 2166136261;
             foreach (char c in bundleID.ToString())
