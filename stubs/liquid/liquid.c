@@ -246,7 +246,7 @@ static entry_t store[] = {
 	{ "connectivity.current_data_link_type", TagU8, 0, 0 },
 	{ "connectivity.signal_strength", TagU8, 0, 0 },
 	{ "connectivity.office_mode", TagBool, 1, 0 },
-	{ "debug.cursor_rendering", TagU8, 0, 0 },
+	{ "debug.cursor_rendering", TagU8, 1, 0 },
 	{ "debug.dump_luna_edid", TagBool, 1, 0 },
 	{ "luna.device_plugged", TagBool, 0, 0 },
 	{ "luna.display_streamable", TagBool, 0, 0 },
