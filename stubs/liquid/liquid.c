@@ -959,6 +959,13 @@ static int is_known(liquid_server_manager_t *m, const char *name)
 	return 0;
 }
 
+/* The connection's link, numbered as DataLinkType and SignalStrength; 0, 0 is no link. */
+static void set_link(int type, int strength)
+{
+	set_num("connectivity.current_data_link_type", type);
+	set_num("connectivity.signal_strength", strength);
+}
+
 /* A known peer is let in at once; another one waits for the user's approval. */
 static void handle_line(liquid_server_manager_t *m, char *line)
 {
@@ -987,10 +994,8 @@ static void handle_line(liquid_server_manager_t *m, char *line)
 			free(q);
 	} else if (strncmp(line, "LINK ", 5) == 0) {
 		int type, strength;
-		if (sscanf(line + 5, "%d %d", &type, &strength) == 2) {
-			set_num("connectivity.current_data_link_type", type);
-			set_num("connectivity.signal_strength", strength);
-		}
+		if (sscanf(line + 5, "%d %d", &type, &strength) == 2)
+			set_link(type, strength);
 	} else if (strcmp(line, "INCOMPATIBLE") == 0) {
 		push_event(m, EvIncompatibleNetProtocol, NULL);
 	}
@@ -1040,8 +1045,7 @@ static void *serve(void *arg)
 		m->pending_pair = NULL;
 		pthread_mutex_unlock(&m->lock);
 		close(fd);
-		set_num("connectivity.current_data_link_type", 0);
-		set_num("connectivity.signal_strength", 0);
+		set_link(0, 0);
 		push_event(m, EvClientDisconnected, NULL);
 	}
 }
