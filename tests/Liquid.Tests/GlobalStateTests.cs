@@ -58,6 +58,19 @@ public class GlobalStateTests
     }
 
     [Fact]
+    public void DisposeGoesOnWhenAHandlerOutlastsTheStopTimeout()
+    {
+        var handling = new TaskCompletionSource<bool>();
+        State.Plugged += (_, _) => { handling.TrySetResult(true); Thread.Sleep(1500); };
+        State.MockPlugged(!State.IsPlugged);
+        Engine.WaitFor(handling);
+
+        Engine.StopServer();
+
+        Engine.WaitFor(() => Engine.Server.QrString != null);
+    }
+
+    [Fact]
     public void PollNetworkAnnouncesTheStoresNewItems()
     {
         var info = new TaskCompletionSource<NewItemsInfo>();
@@ -69,6 +82,14 @@ public class GlobalStateTests
         Assert.Equal("https://store.test/new", Engine.WaitFor(info).NewItemsUrl);
         State.MarkNewItemsAsSeen();
         Engine.WaitFor(() => State.NewItemsInfo.NewItemsUrl == null);
+
+        // A disposed warehouse no longer reaches the engine.
+        IAccessoriesWarehouse stopped = State;
+        Engine.StopServer();
+        State.PollNetwork();
+        Engine.WaitFor(() => State.NewItemsInfo.NewItemsUrl != null);
+        stopped.MarkNewItemsAsSeen();
+        Assert.Equal("https://store.test/new", State.NewItemsInfo.NewItemsUrl);
         Engine.unsetenv("LIQUID_STORE_URL");
     }
 }

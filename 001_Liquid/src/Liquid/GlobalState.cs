@@ -399,10 +399,14 @@ namespace Liquid
                     // Cancel before waiting, so that Recv's cancellation check stops dispatch
                     // before the runtime is freed below.
                     RecvCancellationSwitch.Cancel();
-                    // A false result means the wait timed out; disposal continues anyway.
+                    // A false result means the wait timed out; disposal continues anyway, and the
+                    // unfinished task, which cannot be disposed, is left to end on its own.
                     bool stopped = RecvTask.Wait(RecvStopTimeoutMs);
                     Logger.InfoMessage($"GlobalState loop stopped, forced: {!stopped}");
-                    RecvTask.Dispose();
+                    if (stopped)
+                    {
+                        RecvTask.Dispose();
+                    }
                     RecvCancellationSwitch.Dispose();
                     AccessoriesWarehouse.Dispose();
                 }

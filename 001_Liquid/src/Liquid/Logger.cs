@@ -54,6 +54,9 @@ namespace Liquid
             sbyte* moduleName = (sbyte*)Marshal.StringToHGlobalAnsi(ModuleName).ToPointer();
             sbyte* _message = (sbyte*)Marshal.StringToHGlobalAnsi(message).ToPointer();
             LiquidFFI.Methods.liquid_log(level, (sbyte*)sourcePath, sourceLineNumber, (sbyte*)moduleName, (sbyte*)_message);
+            Marshal.FreeHGlobal((IntPtr)sourcePath);
+            Marshal.FreeHGlobal((IntPtr)moduleName);
+            Marshal.FreeHGlobal((IntPtr)_message);
         }
     }
 }

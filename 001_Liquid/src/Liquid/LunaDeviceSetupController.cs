@@ -16,7 +16,7 @@ public class LunaDeviceSetupController
 
 	/// <summary>
 	/// Native setup writes the receiver into eventsSource and throws on failure. The returned task
-	/// pumps events until the first non-Progress event, then frees the receiver.
+	/// pumps events until the first non-Progress event or a failure, then frees the receiver.
 	/// </summary>
 	public unsafe Task Start(Server server) {
 		fixed (LiquidFFI.liquid_luna_device_setup_event_receiver_t** source = &eventsSource) {
@@ -26,10 +26,13 @@ public class LunaDeviceSetupController
 			}
 		}
 		return Task.Run(() => {
-			while (Recv());
-			var result = new Result(LiquidFFI.Methods.liquid_luna_device_setup_receiver_free(eventsSource));
-			if (!result.IsOk) {
-				Logger.ErrorMessage("failed to free Luna Device Setup recv");
+			try {
+				while (Recv());
+			} finally {
+				var result = new Result(LiquidFFI.Methods.liquid_luna_device_setup_receiver_free(eventsSource));
+				if (!result.IsOk) {
+					Logger.ErrorMessage("failed to free Luna Device Setup recv");
+				}
 			}
 		});
 	}

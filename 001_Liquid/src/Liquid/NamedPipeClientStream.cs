@@ -29,7 +29,12 @@ class NamedPipeClientStream : IDisposable
 		sbyte* recvMsg = null;
 		var result = new Result(LiquidFFI.Methods.liquid_named_pipes_client_stream_recv_msg(_streamPtr, GetTimeSpanMs(timeout), &recvMsg));
 		if (result.IsOk) {
-			return recvMsg == null ? null : new string(recvMsg);
+			if (recvMsg == null) {
+				return null;
+			}
+			var msg = new string(recvMsg);
+			LiquidFFI.Methods.liquid_string_free(recvMsg);
+			return msg;
 		}
 		throw new LiquidException("failed to recv msg from named pipe", result);
 	}

@@ -39,9 +39,11 @@ public class Networks
 		LiquidFFI.networks_ip_addresses_t ip4s;
 		var result = new Result(LiquidFFI.Methods.networks_ipv4_addresses(&ip4s));
 		if (result.IsOk) {
-		    // Only the first IPv4 address is taken as the main one. Octets a.b.c.d map in order.
-		    var p = ip4s.data[0];
-			address = new IPAddress(new byte[] { p.octet_a, p.octet_b, p.octet_c, p.octet_d });
+		    // Only the first IPv4 address, if any, is taken as the main one. Octets a.b.c.d map in order.
+			if (ip4s.len > 0) {
+				var p = ip4s.data[0];
+				address = new IPAddress(new byte[] { p.octet_a, p.octet_b, p.octet_c, p.octet_d });
+			}
 			Result fRes = new (LiquidFFI.Methods.networks_ipv4_addresses_free(ip4s));
 		} else {
 			Logger.ErrorMessage($"failed to get main IPv4 address: {result}");

@@ -7,7 +7,7 @@ public class RetinaProfiler
 	/// </summary>
 	unsafe public static int? FPSPerformance() {
 		int val;
-		var result = new Result(LiquidFFI.Methods.liquid_server_test_retina_performances(&val));
+		using var result = new Result(LiquidFFI.Methods.liquid_server_test_retina_performances(&val));
 		if (!result.IsOk) {
 			Logger.ErrorMessage("Retina performance test failed");
 			return null;

@@ -23,6 +23,11 @@ namespace Liquid
         public event EventHandler<liquid_server_manager_event_type_t> LiquidEvent;
         private System.Timers.Timer RecvTimer { get; set; }
         private double RecvIntervalMs { get; } = 40;
+        /// <summary>
+        /// Whether a tick fetches and restarts the timer; set with the timer under RecvLock.
+        /// </summary>
+        private bool RecvPolling { get; set; }
+        private readonly object RecvLock = new();
         public bool IsRunning { get; private set; }
         /// <summary>
         /// Connected is derived from InitialState, which is set when video starts and cleared on
@@ -228,7 +233,7 @@ namespace Liquid
             {
                 // Stopped before anything is freed so no further tick calls into _server while it
                 // is being released, including on the finalizer path.
-                RecvTimer?.Stop();
+                SetRecvPolling(false);
 
                 if (disposing)
                 {
@@ -289,6 +294,7 @@ namespace Liquid
             RecvTimer = new(RecvIntervalMs) { AutoReset = true };
 
             RecvTimer.Elapsed += OnRecvTimer;
+            RecvPolling = true;
             // Polls once immediately so an event already queued is handled without waiting for the
             // first 40 ms tick; that call restarts the timer itself.
             OnRecvTimer(null, null);
@@ -309,13 +315,18 @@ namespace Liquid
             {
                 // Stopping polling here keeps OnRecvTimer from consuming the ServicesStopped event
                 // that the loop below waits for.
-                RecvTimer.Stop();
+                SetRecvPolling(false);
             }
 
             Result connection_enabling_result = new(Methods.liquid_server_manager_set_connectivity_enabled(_server, Convert.ToByte(enabled)));
             if (!connection_enabling_result.IsOk)
             {
                 Logger.ErrorMessage($"Failed to set connectivity_enabled as {enabled}: {connection_enabling_result}");
+                if (!enabled)
+                {
+                    // Connectivity stays on, and so does polling.
+                    SetRecvPolling(true);
+                }
                 return;
             }
 
@@ -349,7 +360,23 @@ namespace Liquid
 
             if (enabled)
             {
-                RecvTimer.Start();
+                SetRecvPolling(true);
+            }
+        }
+
+        /// <summary>
+        /// Under RecvLock, so that once polling is stopped no tick fetches an event or restarts
+        /// the timer.
+        /// </summary>
+        private void SetRecvPolling(bool polling)
+        {
+            lock (RecvLock)
+            {
+                RecvPolling = polling;
+                if (RecvTimer != null)
+                {
+                    RecvTimer.Enabled = polling;
+                }
             }
         }
 
@@ -359,9 +386,16 @@ namespace Liquid
         /// </summary>
         private void OnRecvTimer(object _sender, ElapsedEventArgs __)
         {
-            RecvTimer.Stop();
-
-            liquid_server_manager_event_type_t? maybeEvent = FetchEvent();
+            liquid_server_manager_event_type_t? maybeEvent;
+            lock (RecvLock)
+            {
+                if (!RecvPolling)
+                {
+                    return;
+                }
+                RecvTimer.Stop();
+                maybeEvent = FetchEvent();
+            }
             if (maybeEvent != null)
             {
                 try
@@ -377,7 +411,13 @@ namespace Liquid
 
             // Restarted even when no event was found, so polling continues every RecvIntervalMs
             // (40 ms) until stopped or disposed.
-            RecvTimer.Start();
+            lock (RecvLock)
+            {
+                if (RecvPolling)
+                {
+                    RecvTimer.Start();
+                }
+            }
         }
 
         private liquid_server_manager_event_type_t? FetchEvent()

@@ -50,6 +50,7 @@ namespace Liquid
         public unsafe void Dispose()
         {
             LiquidFFI.Methods.ui_settings_manager_t_free(settings);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((IntPtr)BundleID);
         }
 
         /// <summary>

@@ -40,6 +40,9 @@ public class AccessoriesWarehouse : IDisposable
 
     public unsafe void MarkNewItemsAsSeen()
     {
+        // As in PollNetwork, the freed pointer is not passed on.
+        if (disposedValue) return;
+
         Liquid.Result r = new(LiquidFFI.Methods.astro_accessories_warehouse_mark_new_items_as_seen(warehousePtr));
         if (!r.IsOk)
         {
