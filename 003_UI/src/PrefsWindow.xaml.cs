@@ -200,9 +200,8 @@ public partial class PrefsWindow : Window
         // The state-sync reset runs first so the controls below can be refreshed from its new
         // values before the settings reset is awaited.
         StateSyncRef.ResetToSuggested();
-        // The enum value is used directly as the ComboBox index, without AllowedDataLinkConverter
-        // and its separator offset.
-        AllowedDataLinkComboBox.SelectedIndex = (int)StateSyncRef.AllowedDataLinkType;
+        // Read again through its binding, so AllowedDataLinkConverter skips the separator.
+        AllowedDataLinkComboBox.GetBindingExpression(ComboBox.SelectedIndexProperty).UpdateTarget();
         InitOfficeModeUI();
         DebugDumpLunaEdid.IsChecked = false;
         LunaTeleprompterMode.IsChecked = StateSyncRef.TeleprompterMode;

@@ -77,11 +77,12 @@ namespace UI
 
         public void Reset(Monitor selectedMonitor, IEnumerable<Monitor> restOfMonitors)
         {
-            // These handlers are removed before Hide, because Hide raises Hidden and would
-            // otherwise act on selection windows that are about to be closed.
+            // These handlers are removed before Close, so the old overlay no longer acts on
+            // selection windows that are about to be closed. Close takes its dimmed background
+            // and selection adorner with it.
             StarGateWindow.Hidden -= StarGateWindow_Hidden;
             StarGateWindow.Restored -= StarGateWindow_Restored;
-            StarGateWindow.Hide();
+            StarGateWindow.Close();
             foreach (DisplaySelectionWindow window in SelectionWindows)
             {
                 // A closed selection window must not be able to trigger a monitor swap.

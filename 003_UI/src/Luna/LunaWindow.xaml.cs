@@ -96,6 +96,7 @@ namespace UI.Luna
                 if(imgPath == null)
                 {
                     ConnImg.Source = null;
+                    CurrentConnImgSrc = null;
                 }
                 else if (imgPath != CurrentConnImgSrc)
                 {

@@ -55,6 +55,7 @@ namespace UI.Luna
             LunaRef = luna;
             SettingsRef = Settings;
             Loaded += SettingsPage_Loaded;
+            Unloaded += SettingsPage_Unloaded;
             InitializeComponent();
         }
 
@@ -74,12 +75,21 @@ namespace UI.Luna
             // LunaRef.Arrangement unguarded, so a null reference fails there.
             if (LunaRef is not null)
             {
-                // These handlers are added on every Loaded and never removed, so a page that is
-                // unloaded and loaded again receives each event once per load.
+                // These handlers are added on every Loaded and removed on Unloaded, so a page
+                // that is unloaded and loaded again receives each event once.
                 LunaRef.RetinaEnabled += LunaRef_RetinaEnabled;
                 LunaRef.ArrangementChanged += LunaRef_ArrangementChanged;
             }
             UpdateUI();
+        }
+
+        private void SettingsPage_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (LunaRef is not null)
+            {
+                LunaRef.RetinaEnabled -= LunaRef_RetinaEnabled;
+                LunaRef.ArrangementChanged -= LunaRef_ArrangementChanged;
+            }
         }
 
         private void LunaRef_ArrangementChanged(object sender, LunaArrangement e)
