@@ -392,9 +392,12 @@ public abstract class StargateApp : System.Windows.Application
 	StudioLuna_Plugged(object sender, bool plugged)
 	{
 		if (plugged) {
+			// A switch still waiting for a monitor index is dropped: the device window stays.
+			PendingShowStargate = false;
 			Dispatcher.Invoke(() => {
 				ShowLunaWindow();
-				CloseStargate();
+				if (StargateCtrl != null)
+					CloseStargate();
 			});
 
 			return;
