@@ -65,7 +65,7 @@ namespace Liquid
         private const string ConnSignalStrengthKey = "connectivity.signal_strength";
         private const string ConnOfficeModeKey = "connectivity.office_mode";
 
-        AllowedDataLinkType IConnectivity.AllowedDataLinkType { get => GetAllowedLinkTypeFromStateSync(); set => SetAllowedLinkTypeFromStateSync(value); }
+        AllowedDataLinkType IConnectivity.AllowedDataLinkType { get => GetAllowedLinkTypeFromStateSync(); set => SetAllowedLinkTypeInStateSync(value); }
         /// <summary>
         /// Raw u8 cast with no range check; a value with no named member comes through as an
         /// unnamed enum value.
@@ -348,7 +348,7 @@ namespace Liquid
         /// </summary>
         public static unsafe void Rebuild(BundleID bundleID, string version, string build)
         {
-            var bundleId = Utils.ToCString(((object)bundleID).ToString());
+            var bundleId = Utils.ToCString(bundleID.ToString());
             var bundleVersion = Utils.ToCString(version);
             var bundleBuild = Utils.ToCString(build);
             
@@ -704,7 +704,7 @@ namespace Liquid
         {
             return (AllowedDataLinkType)GetU8Prop(ConnAllowedLinkTypeKey);
         }
-        private void SetAllowedLinkTypeFromStateSync(AllowedDataLinkType allowed)
+        private void SetAllowedLinkTypeInStateSync(AllowedDataLinkType allowed)
         {
             SetU8Prop(ConnAllowedLinkTypeKey, (byte) allowed);
         }

@@ -53,7 +53,7 @@ namespace Liquid
             sbyte* sourcePath = (sbyte*)Marshal.StringToHGlobalAnsi(sourceFilePath).ToPointer();
             sbyte* moduleName = (sbyte*)Marshal.StringToHGlobalAnsi(ModuleName).ToPointer();
             sbyte* _message = (sbyte*)Marshal.StringToHGlobalAnsi(message).ToPointer();
-            LiquidFFI.Methods.liquid_log(level, (sbyte*)sourcePath, sourceLineNumber, (sbyte*)moduleName, (sbyte*)_message);
+            LiquidFFI.Methods.liquid_log(level, sourcePath, sourceLineNumber, moduleName, _message);
             Marshal.FreeHGlobal((IntPtr)sourcePath);
             Marshal.FreeHGlobal((IntPtr)moduleName);
             Marshal.FreeHGlobal((IntPtr)_message);

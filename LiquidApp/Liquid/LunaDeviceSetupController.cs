@@ -48,14 +48,14 @@ public class LunaDeviceSetupController
 		var failureMsg = evt.event_type switch {
 				LiquidFFI.liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Progress => "",
 				LiquidFFI.liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Complete => "",
-				LiquidFFI.liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Failed => new string((sbyte *)evt.failure_reason),
+				LiquidFFI.liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Failed => new string(evt.failure_reason),
 				_ => throw new NotImplementedException()
 			};
 		UpdateEvent?.Invoke(this, new DeviceSetupEvent { EventType = evt.event_type, Progress = evt.progress, FailureMsg = failureMsg });
 		// The reason was copied above, so it is freed here after the handlers have run, whatever
 		// the event type.
 		if (evt.failure_reason != null) {
-			LiquidFFI.Methods.liquid_string_free((sbyte *)evt.failure_reason);
+			LiquidFFI.Methods.liquid_string_free(evt.failure_reason);
 		}
 		// True keeps the pump looping, so only Progress events continue it.
 		return evt.event_type == LiquidFFI.liquid_luna_device_setup_event_type_t.liquid_luna_device_setup_event_type_t_Progress;

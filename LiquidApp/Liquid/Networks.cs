@@ -28,10 +28,10 @@ public class Networks
 			return null;
 		}
 		// Copied before the native string is freed.
-		var rustedName = new string(name);
+		var networkName = new string(name);
 		LiquidFFI.Methods.liquid_string_free(name);
 		LiquidFFI.Methods.networks_network_t_free(net);
-		return rustedName;
+		return networkName;
 	}
 
 	unsafe public static IPAddress? GetMainIp() {
@@ -44,7 +44,7 @@ public class Networks
 				var p = ip4s.data[0];
 				address = new IPAddress(new byte[] { p.octet_a, p.octet_b, p.octet_c, p.octet_d });
 			}
-			Result fRes = new (LiquidFFI.Methods.networks_ipv4_addresses_free(ip4s));
+			new Result(LiquidFFI.Methods.networks_ipv4_addresses_free(ip4s));
 		} else {
 			Logger.ErrorMessage($"failed to get main IPv4 address: {result}");
 		}

@@ -54,9 +54,9 @@ namespace Liquid
 
             for (uint i = 0; i < deps.len; i++)
             {
-                // Walks the native array by byte offset: element i sits at data + i *
-                // sizeof(liquid_dependency_t), e.g. i = 2 with a 24-byte struct is data + 48.
-                var dep = (liquid_dependency_t*)((nint)deps.data + (nint)(i * sizeof(liquid_dependency_t)));
+                // Pointer arithmetic counts in elements: element i sits at data + i *
+                // sizeof(liquid_dependency_t) bytes, e.g. i = 2 with a 24-byte struct is data + 48.
+                var dep = deps.data + i;
                 missingDeps.Add(new Dependency(
                     package: dep->package switch
                     {
@@ -618,7 +618,7 @@ namespace Liquid
             {
                 // A successful panic test surfaces as LiquidException with the panic code, which
                 // is rethrown; reaching the next line means the panic was not reported.
-                Result crashResult = new(Methods.liquid_panic_test());
+                new Result(Methods.liquid_panic_test());
                 throw new Exception("Liquid Rust Panic Test Failed");
             }
             catch (LiquidException e)
@@ -643,13 +643,13 @@ namespace Liquid
 
         private void SetupGlobalState()
         {
-            liquid_runtime* globalState;
-            Result getGlobalStateResult = new(Methods.liquid_server_get_global_state(_server, &globalState));
+            liquid_runtime* runtime;
+            Result getGlobalStateResult = new(Methods.liquid_server_get_global_state(_server, &runtime));
             if (!getGlobalStateResult.IsOk)
             {
                 throw new LiquidException("Failed to access global state", getGlobalStateResult);
             }
-            this.globalState = new GlobalState(globalState);
+            globalState = new GlobalState(runtime);
         }
 
         //Luna

@@ -10,13 +10,13 @@ public class AccessoriesWarehouse : IDisposable
     private readonly unsafe LiquidFFI.astro_accessories_warehouse_t* warehousePtr;
     private bool disposedValue;
 
-    public unsafe AccessoriesWarehouse(Liquid.GlobalState g)
+    public unsafe AccessoriesWarehouse(Liquid.GlobalState globalState)
     {
         Liquid.Result r;
         // Pins the field so the native constructor can write the new pointer into it.
         fixed (LiquidFFI.astro_accessories_warehouse_t** p = &warehousePtr)
         {
-            r = new(LiquidFFI.Methods.astro_accessories_warehouse_new(g._backend, p));
+            r = new(LiquidFFI.Methods.astro_accessories_warehouse_new(globalState._backend, p));
         }
         if (!r.IsOk)
         {
@@ -57,7 +57,7 @@ public class AccessoriesWarehouse : IDisposable
     {
         if (!disposedValue)
         {
-            if ((IntPtr)warehousePtr != IntPtr.Zero)
+            if (warehousePtr != null)
             {
                 Liquid.Result r = new(LiquidFFI.Methods.astro_accessories_warehouse_free(warehousePtr));
                 if (!r.IsOk)
