@@ -32,7 +32,7 @@ public partial class PrefsWindow : Window
             LunaSettingVisibility = IsLuna ? Visibility.Collapsed : Visibility.Visible,
             LunaSuggestedSettingVisibility = IsLuna ? Visibility.Visible : Visibility.Collapsed,
             DebugVisibility = Keyboard.IsKeyDown(Key.F7) ? Visibility.Visible : Visibility.Collapsed,
-            HIDVisiblity = settings.HIDEnabled.HasValue ? Visibility.Visible : Visibility.Collapsed
+            HIDVisibility = settings.HIDEnabled.HasValue ? Visibility.Visible : Visibility.Collapsed
         };
         // The DataContext is set before InitializeComponent so bindings resolve against it as the
         // XAML loads.
@@ -186,8 +186,6 @@ public partial class PrefsWindow : Window
     /// </summary>
     private async void SuggestedBtn_Click(object sender, RoutedEventArgs e)
     {
-        var suggested = SuggestedBtn;
-
         var progressBar = new ProgressBar
         {
             Width = (sender as Button).Width,
@@ -196,7 +194,7 @@ public partial class PrefsWindow : Window
             Foreground = Application.Current.Resources["UI.AccentBrush"] as System.Windows.Media.Brush,
             IsIndeterminate = true
         };
-        suggested.Content = progressBar;
+        SuggestedBtn.Content = progressBar;
         // The state-sync reset runs first so the controls below can be refreshed from its new
         // values before the settings reset is awaited.
         StateSyncRef.ResetToSuggested();
@@ -209,7 +207,7 @@ public partial class PrefsWindow : Window
         LunaMaxRefreshComboBox.SelectedIndex = 0;
         // For Luna true is passed, and null otherwise.
         await SettingsRef.ResetToSuggested(IsLuna ? true : null);
-        suggested.Content = "Suggested settings";
+        SuggestedBtn.Content = "Suggested settings";
     }
 
     private void OfficeMode_Checked(object sender, RoutedEventArgs e)

@@ -81,9 +81,9 @@ public class SelectionAdorner : Adorner, IDisposable
     /// </summary>
     protected override Size ArrangeOverride(Size finalSize)
     {
-        void ArrangeHandle(Thumb thumb, double au, double av)
+        void ArrangeHandle(Thumb thumb, double x, double y)
         {
-            thumb.Arrange(new Rect(au, av, ThumbWidth, ThumbHeight));
+            thumb.Arrange(new Rect(x, y, ThumbWidth, ThumbHeight));
         }
 
         var desiredWidth = AdornedElement.DesiredSize.Width;

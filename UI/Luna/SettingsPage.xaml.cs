@@ -50,10 +50,10 @@ namespace UI.Luna
         /// Loaded is hooked before InitializeComponent so the handler is in place before the page
         /// can be shown.
         /// </summary>
-        public SettingsPage(ISettings Settings, ILuna luna)
+        public SettingsPage(ISettings settings, ILuna luna)
         {
             LunaRef = luna;
-            SettingsRef = Settings;
+            SettingsRef = settings;
             Loaded += SettingsPage_Loaded;
             Unloaded += SettingsPage_Unloaded;
             InitializeComponent();

@@ -20,7 +20,7 @@ namespace UI.ReportGenerator
             BundleID = bundleID;
             // Backs the support hyperlink's NavigateUri binding, a mailto with the project name in
             // the subject.
-            DataContext = new { UpgradeLink = $"mailto:{supportEmail}?subject={projname} [Windows] Diagnostic Report" };
+            DataContext = new { SupportLink = $"mailto:{supportEmail}?subject={projname} [Windows] Diagnostic Report" };
             InitializeComponent();
         }
 

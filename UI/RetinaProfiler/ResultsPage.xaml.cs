@@ -17,7 +17,7 @@ namespace UI.RetinaProfiler
         public ResultsPage(int fps, bool supported)
         {
             InitializeComponent();
-            Veredict.Text = $"Your system is {(supported ? "" : "not ")}fast enough to support Retina display";
+            Verdict.Text = $"Your system is {(supported ? "" : "not ")}fast enough to support Retina display";
             Result.Text = fps.ToString();
             Result.Foreground = new SolidColorBrush(supported ? Colors.Green : Colors.Red);
         }

@@ -20,7 +20,7 @@ namespace UI.UpdatesChecker
         {
             BundleID = bundleID;
 
-            Loaded += UpdatesCheckerDialog_Loaded;;
+            Loaded += UpdatesCheckerDialog_Loaded;
             InitializeComponent();
         }
 
