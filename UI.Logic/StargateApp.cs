@@ -825,13 +825,13 @@ public abstract class StargateApp : System.Windows.Application
 			};
 
 			spinnerPage.Loaded += async (object sender, RoutedEventArgs args) => {
-				var contents = await DiagnosticReport(cancelToken.Token);
+				var reportPath = await DiagnosticReport(cancelToken.Token);
 
 				if (DiagnosticReportWindow != null) {
 
 					// If user closed the Diagnostic Report window and started a new one, don't show new results
-					DiagnosticReportWindow.Content = contents is not null
-						? new UI.ReportGenerator.ResultsPage(BundleID, contents)
+					DiagnosticReportWindow.Content = reportPath is not null
+						? new UI.ReportGenerator.ResultsPage(BundleID, reportPath)
 						: new FailurePage(BundleID, "diagnostic report");
 				}
 			};
@@ -863,7 +863,7 @@ public abstract class StargateApp : System.Windows.Application
 				WarehouseCtrl);
 
 			if (UseLunaStyleBoarding) {
-				LunaBoardingPlugPage = new UI.Luna.PlugPage((ILuna)StateSync);
+				LunaBoardingPlugPage = new UI.Luna.PlugPage(StateSync);
 
 					pages = new List<BoardingPage>
 						{ LunaBoardingPlugPage };
@@ -873,7 +873,7 @@ public abstract class StargateApp : System.Windows.Application
 				new BoardingPage[] { DiscoveryPage, new ConnectPage() });
 		} else {
 			if (UseLunaStyleBoarding) {
-				LunaBoardingPlugPage = new UI.Luna.PlugPage((ILuna)StateSync);
+				LunaBoardingPlugPage = new UI.Luna.PlugPage(StateSync);
 				LunaDeviceSetupPage = new LunaDeviceSetupPage(StateSync);
 				LunaDeviceSetupPage.ReadyToRun += LunaDeviceSetupRequested;
 

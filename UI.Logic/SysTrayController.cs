@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using static UI.Controls.AppMenu;
 using UI.Interfaces;
 using WF = System.Windows.Forms;
-using WFTrayIconSource = System.Drawing.Icon;
 
 namespace UI.Logic;
 
@@ -83,8 +82,8 @@ public class SysTrayController : IDisposable
         ShowStarGateItem.Click += ShowStarGateItem_Click;
 
         var mainGroup = new ToolStripMenuItem("Luna Controls") { Visible = false }; // Not yet needed
-        var systemInfo = new ToolStripMenuItem($"About {AppRef.Resources["UI.ProjectName"]}");
-        systemInfo.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.About);
+        var about = new ToolStripMenuItem($"About {AppRef.Resources["UI.ProjectName"]}");
+        about.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.About);
         ConnStateItem = new ToolStripMenuItem(" Connection: Disconnected") { Enabled = false };
         ShowPrefsItem = new ToolStripMenuItem("Preferences") { Enabled = PrefsEnabled };
         ShowPrefsItem.Click += (_, _) => AppRef.User_WantsInteraction(this, DesiredInteraction.Prefs);
@@ -112,7 +111,7 @@ public class SysTrayController : IDisposable
         // Set once from the initial false value; later StargateEnabled changes do not reach this
         // separator.
         _ = menu.Items.Add(new ToolStripSeparator() { Visible = StargateEnabled });
-        _ = menu.Items.Add(systemInfo);
+        _ = menu.Items.Add(about);
         _ = menu.Items.Add(ConnStateItem);
         _ = menu.Items.Add(new ToolStripSeparator());
         _ = menu.Items.Add(ShowPrefsItem);
@@ -145,7 +144,7 @@ public class SysTrayController : IDisposable
 
         // Uses the running executable's icon; both null-forgiving operators assume a known process
         // path with an icon.
-        var icon = WFTrayIconSource.ExtractAssociatedIcon(Environment.ProcessPath!)!;
+        var icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!;
 
         SysTrayIcon = new NotifyIcon { ContextMenuStrip = menu, Icon = icon, Visible = true };
         // Only the left button is handled here; right clicks open the context menu.
@@ -181,14 +180,13 @@ public class SysTrayController : IDisposable
     {
         var group = new ToolStripMenuItem("Luna Simulation");
         var plugLuna = new ToolStripMenuItem("Plug in Luna");
-        // The cast relies on the menu only existing when the state source was an ILuna.
-        plugLuna.Click += (_, _) => ((ILuna)AppRef.StateSync!).MockPlugged(plugged: true);
+        plugLuna.Click += (_, _) => AppRef.StateSync!.MockPlugged(plugged: true);
         var unplugLuna = new ToolStripMenuItem("Unplug Luna");
-        unplugLuna.Click += (_, _) => ((ILuna)AppRef.StateSync!).MockPlugged(plugged: false);
+        unplugLuna.Click += (_, _) => AppRef.StateSync!.MockPlugged(plugged: false);
         var askReplug = new ToolStripMenuItem("Ask for re-plug");
-        askReplug.Click += (_, _) => ((ILuna)AppRef.StateSync!).MockShouldReplug(shouldReplug: true);
+        askReplug.Click += (_, _) => AppRef.StateSync!.MockShouldReplug(shouldReplug: true);
         var streamLuna = new ToolStripMenuItem("Stream Luna");
-        streamLuna.Click += (_, _) => ((ILuna)AppRef.StateSync!).MockStreamable(streamable: true);
+        streamLuna.Click += (_, _) => AppRef.StateSync!.MockStreamable(streamable: true);
         group.DropDownItems.AddRange(new[] { plugLuna, unplugLuna, askReplug, streamLuna });
         return group;
     }
